@@ -30,7 +30,7 @@ public sealed class Plugin : BaseUnityPlugin
 		{
 			// This removes anything the failed install already patched. `_harmony` stays null, so
 			// no further features load and `OnDestroy` does nothing.
-			harmony.UnpatchSelf();
+			harmony.UnpatchAll(harmony.Id);
 			Logger.LogWarning($"Tumble Wing Impact unavailable: {error.Message}");
 		}
 
@@ -72,5 +72,5 @@ public sealed class Plugin : BaseUnityPlugin
 		}
 	}
 
-	private void OnDestroy() => _harmony?.UnpatchSelf();
+	private void OnDestroy() => _harmony?.UnpatchAll(_harmony.Id);
 }
