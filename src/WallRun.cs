@@ -97,10 +97,12 @@ namespace TumbleWingImpact
                 || !(_body.GetValue(tumble) is Rigidbody body) || body == null) return;
             RunState state = States.GetValue(tumble, key => new RunState());
             bool tumbling = _isTumbling.GetValue(tumble) is bool active && active;
-            if (!tumbling || TumbleJump.IsGrounded(tumble, body))
+            bool grounded = tumbling && TumbleJump.IsGrounded(tumble, body);
+            if (!tumbling || grounded)
             {
                 if (state.Running) End(state, tumbling ? "grounded" : "tumble ended");
-                state.Spent = false;
+                // Landing allows the next run; a tumble that ends on the wall does not.
+                if (grounded) state.Spent = false;
                 return;
             }
             float now = Time.time;
