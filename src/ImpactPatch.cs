@@ -248,8 +248,17 @@ internal static class ImpactPatch
 	internal static int WingLevel(Component avatar)
 	{
 		if (!Plugin.Effects.WingsEnabled.Value) return 0;
+		return UpgradeLevel(avatar, _wingLevels);
+	}
+
+	/// <summary>
+	/// The avatar's level in one of the `StatsManager` upgrade dictionaries, read the same way for
+	/// Wings and Climb.
+	/// </summary>
+	internal static int UpgradeLevel(Component avatar, FieldInfo upgradeLevels)
+	{
 		if (_stats.GetValue(null) is not object stats ||
-			_wingLevels.GetValue(stats) is not Dictionary<string, int> levels ||
+			upgradeLevels.GetValue(stats) is not Dictionary<string, int> levels ||
 			_steamId.Invoke(null, new object[] { avatar }) is not string steamId ||
 			!levels.TryGetValue(steamId, out var level))
 		{

@@ -31,8 +31,7 @@ namespace TumbleWingImpact
         /// </summary>
         private static readonly ConditionalWeakTable<Component, RunState> States = new ConditionalWeakTable<Component, RunState>();
         private static FieldInfo _avatar, _avatarTumble, _isTumbling, _body, _colliders, _sprintSpeed, _energy, _energyDrain;
-        private static FieldInfo _stats, _climbLevels;
-        private static MethodInfo _steamId;
+        private static FieldInfo _climbLevels;
         private static Func<bool> _logHits, _hasAuthority;
         private static int _wallMask;
         private static ManualLogSource _log;
@@ -53,9 +52,7 @@ namespace TumbleWingImpact
             _sprintSpeed = ImpactPatch.Field(playerController, "SprintSpeed", typeof(float));
             _energy = ImpactPatch.Field(playerController, "EnergyCurrent", typeof(float));
             _energyDrain = ImpactPatch.Field(playerController, "EnergySprintDrain", typeof(float));
-            _stats = ImpactPatch.Field(statsManager, "instance", statsManager, isStatic: true);
             _climbLevels = ImpactPatch.Field(statsManager, "playerUpgradeTumbleClimb", typeof(Dictionary<string, int>));
-            _steamId = ImpactPatch.Method(semiFunc, "PlayerGetSteamID", typeof(string), playerAvatar);
             _hasAuthority = (Func<bool>)ImpactPatch.Method(semiFunc, "IsMasterClientOrSingleplayer", typeof(bool)).CreateDelegate(typeof(Func<bool>));
             _wallMask = LayerMask.GetMask("Default", "PhysGrabObject");
             _log = log;
@@ -105,6 +102,9 @@ namespace TumbleWingImpact
                 if (grounded) state.Spent = false;
                 return;
             }
+            // With no level, no run and nothing spent, a wall would change nothing: skip the rays.
+            int level = ClimbLevel(avatar);
+            if (level <= 0 && !state.Running && !state.Spent) return;
             float now = Time.time;
             Vector3? wall = FindWall(tumble, body, state);
             if (state.Running)
@@ -123,7 +123,6 @@ namespace TumbleWingImpact
                 state.Spent = false;
                 return;
             }
-            int level = ClimbLevel(avatar);
             if (state.Spent || level <= 0) return;
             // Level 1 runs WallRunSecondsAtLevelOne; each level above adds the per-level seconds.
             float duration = Plugin.Effects.WallDuration.Value + Plugin.Effects.WallDurationPerLevel.Value * (level - 1);
@@ -196,14 +195,8 @@ namespace TumbleWingImpact
         }
 
         /// <summary>
-        /// Read as ImpactPatch.WingLevel reads Wings: 0 when Climb is disabled, or when the stats
-        /// instance, the dictionary or the avatar's entry is absent.
+        /// Read as ImpactPatch.WingLevel reads Wings: 0 when Climb is disabled or has no entry.
         /// </summary>
-        private static int ClimbLevel(Component avatar)
-        {
-            if (!Plugin.Effects.ClimbEnabled.Value) return 0;
-            return _stats.GetValue(null) is object stats && _climbLevels.GetValue(stats) is Dictionary<string, int> levels
-                && _steamId.Invoke(null, new object[] { avatar }) is string steamId && levels.TryGetValue(steamId, out int level) ? level : 0;
-        }
+        private static int ClimbLevel(Component avatar) => Plugin.Effects.ClimbEnabled.Value ? ImpactPatch.UpgradeLevel(avatar, _climbLevels) : 0;
     }
 }
