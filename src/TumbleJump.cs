@@ -114,11 +114,11 @@ namespace TumbleWingImpact
         {
             if (Cursor.visible || !_noTextInput() || (float)_inputDisabled.GetValue(__instance) > 0f) return;
             Component avatar = _avatar.GetValue(__instance) as Component;
-            if (avatar == null || avatar == null || (_dead.GetValue(avatar) is bool dead && dead) || (_disabled.GetValue(avatar) is bool disabled && disabled)) return;
+            if (avatar == null || (_dead.GetValue(avatar) is bool dead && dead) || (_disabled.GetValue(avatar) is bool disabled && disabled)) return;
             Component tumble = _avatarTumble.GetValue(avatar) as Component;
-            if (tumble == null || tumble == null || !(_isTumbling.GetValue(tumble) is bool tumbling && tumbling)) return;
+            if (tumble == null || !(_isTumbling.GetValue(tumble) is bool tumbling && tumbling)) return;
             Rigidbody body = _body.GetValue(tumble) as Rigidbody;
-            if (body == null || body == null) return;
+            if (body == null) return;
 
             // Jump takes priority over tumble in the same frame. A wall-run jump-off comes first;
             // otherwise the jump is only reserved and performed in AfterControllerUpdate.
@@ -141,7 +141,7 @@ namespace TumbleWingImpact
             if (wingLevel > 0)
             {
                 Component grabbed = _physGrabObject.GetValue(tumble) as Component;
-                if (grabbed != null && grabbed != null && _grabbers.GetValue(grabbed) is IList grabbers && grabbers.Count > 0) return;
+                if (grabbed != null && _grabbers.GetValue(grabbed) is IList grabbers && grabbers.Count > 0) return;
             }
 
             bool authoritative = _hasAuthority();
@@ -205,7 +205,7 @@ namespace TumbleWingImpact
                 || (float)_overrideTime.GetValue(tumble) > 0f || (float)_stunTime.GetValue(tumble) > 0f
                 || (_override.GetValue(tumble) is bool overridden && overridden)) return false;
             Component grabbed = _physGrabObject.GetValue(tumble) as Component;
-            if (grabbed != null && grabbed != null && _grabbers.GetValue(grabbed) is IList holders && holders.Count > 0) return false;
+            if (grabbed != null && _grabbers.GetValue(grabbed) is IList holders && holders.Count > 0) return false;
             return IsGrounded(tumble, body) || state.Remaining > 0;
         }
 
