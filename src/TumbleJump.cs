@@ -36,7 +36,7 @@ namespace TumbleWingImpact
         private static FieldInfo _standingBody, _tumbleInputCooldown, _overrideTime, _stunTime, _override;
         private static FieldInfo _antiGravityTimer, _tumbleZeroGravityTimer, _sprintSpeed, _camera, _inputDisabled;
         private static FieldInfo _health, _hurtFreeze, _hurtFreezeTimer;
-        private static MethodInfo _jumpInput, _tumbleForce, _jumpSound, _requestTumble, _antiGravity, _zeroGravity;
+        private static MethodInfo _inputDown, _tumbleForce, _jumpSound, _requestTumble, _antiGravity, _zeroGravity;
         private static MethodInfo _aimTransform;
         private static MethodInfo _resetMotion;
         private static Func<bool> _noTextInput, _logHits, _hasAuthority;
@@ -89,7 +89,7 @@ namespace TumbleWingImpact
             _physGrabObject = ImpactPatch.Field(playerTumble, "physGrabObject", physGrabObject);
             _tumbleZeroGravityTimer = ImpactPatch.Field(physGrabObject, "timerZeroGravity", typeof(float));
             _grabbers = ImpactPatch.Field(physGrabObject, "playerGrabbing", typeof(List<>).MakeGenericType(physGrabber));
-            _jumpInput = ImpactPatch.Method(semiFunc, "InputDown", typeof(bool), inputKey);
+            _inputDown = ImpactPatch.Method(semiFunc, "InputDown", typeof(bool), inputKey);
             _noTextInput = (Func<bool>)ImpactPatch.Method(semiFunc, "NoTextInputsActive", typeof(bool)).CreateDelegate(typeof(Func<bool>));
             _hasAuthority = (Func<bool>)ImpactPatch.Method(semiFunc, "IsMasterClientOrSingleplayer", typeof(bool)).CreateDelegate(typeof(Func<bool>));
             _tumbleForce = ImpactPatch.Method(playerTumble, "TumbleForce", typeof(void), typeof(Vector3));
@@ -122,7 +122,7 @@ namespace TumbleWingImpact
 
             // Jump takes priority over tumble in the same frame. A wall-run jump-off comes first;
             // otherwise the jump is only reserved and performed in AfterControllerUpdate.
-            if (_jumpInput.Invoke(null, _jumpKey) is bool jump && jump)
+            if (_inputDown.Invoke(null, _jumpKey) is bool jump && jump)
             {
                 if (WallRun.TryJumpOff(tumble, body))
                 {
@@ -136,7 +136,7 @@ namespace TumbleWingImpact
                 }
                 return;
             }
-            if (!(_jumpInput.Invoke(null, _tumbleKey) is bool tumbleInput) || !tumbleInput) return;
+            if (!(_inputDown.Invoke(null, _tumbleKey) is bool tumbleInput) || !tumbleInput) return;
             int wingLevel = ImpactPatch.WingLevel(avatar);
             if (wingLevel > 0)
             {
@@ -316,11 +316,11 @@ namespace TumbleWingImpact
             if (extra && state.Remaining <= 0) return;
             if (ImpactPatch.WingLevel(avatar) <= 0) return;
             float force = (float)_jumpForce.GetValue(__instance) * (extra ? Plugin.Effects.ExtraJumpStrength.Value : 1f);
-            Vector3 velocity2 = body.linearVelocity;
+            Vector3 jumpVelocity = body.linearVelocity;
             // Falling speed is discarded before the jump is added: vy -4, JumpForce 10, mass 2
             // gives vy 5.
-            velocity2.y = Mathf.Max(0f, velocity2.y) + force / body.mass;
-            state.JumpVelocity = velocity2;
+            jumpVelocity.y = Mathf.Max(0f, jumpVelocity.y) + force / body.mass;
+            state.JumpVelocity = jumpVelocity;
             state.Extra = extra;
             state.ExitDeadline = now + 1f;
             _requestTumble.Invoke(tumble, new object[] { false, true });
