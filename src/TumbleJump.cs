@@ -309,7 +309,7 @@ namespace TumbleWingImpact
             bool grounded = now >= state.ReadyAt && IsGrounded(tumble, body);
             if (grounded) state.Remaining = (int)_extraCapacity.GetValue(__instance);
             if (Time.frameCount != _reservedJumpFrame || tumble != _reservedJump) return;
-            // The reservation is cleared before the request at 284, or the KeepRedirectTumbling
+            // The reservation is cleared before the request below, or the KeepRedirectTumbling
             // prefix would skip our own (false, true) call this frame.
             _reservedJump = null;
             bool extra = !grounded;
