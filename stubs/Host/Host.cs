@@ -82,8 +82,8 @@ public static class Host
 
 	/// <summary>
 	/// One frame: the word's key is down (`hit` makes the tumble's hurt collider hit the enemy,
-	/// `wings` spreads the wings as the game does in flight), the game's per-frame methods run, then each body moves by its velocity under gravity and
-	/// rests on the floor.
+	/// `wings` spreads the wings as the game does in flight), the game's per-frame methods run,
+	/// then each body moves by its velocity under gravity and rests on the floor.
 	/// </summary>
 	public static void Step(string word)
 	{
